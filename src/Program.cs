@@ -42,7 +42,7 @@ static class Program
         ReleaseManifest manifest;
         try
         {
-            await using var stream = await client.GetStreamAsync(manifestUri);
+            using var stream = await client.GetStreamAsync(manifestUri);
             manifest = await JsonSerializer.DeserializeAsync<ReleaseManifest>(stream, JsonOptions)
                 ?? throw new InvalidOperationException("The update manifest was empty.");
         }
@@ -164,8 +164,8 @@ static class Program
         // URL replaces the base, which is why the scheme is checked again.
         var url = new Uri(manifestUri, file.Url);
         RequireHttps(url.ToString(), "file URL");
-        await using var source = await client.GetStreamAsync(url);
-        await using (var output = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, useAsync: true))
+        using var source = await client.GetStreamAsync(url);
+        using (var output = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, useAsync: true))
             await source.CopyToAsync(output);
         // On a size or hash mismatch, the partial file is deleted before the exception.
         if (new FileInfo(destination).Length != file.Size)
@@ -204,7 +204,7 @@ static class Program
 
     static async Task<string> HashAsync(string path)
     {
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, useAsync: true);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, useAsync: true);
         return Convert.ToHexString(await SHA256.HashDataAsync(stream));
     }
 
@@ -244,3 +244,16 @@ public sealed record UpdaterSettings(
     [property: JsonPropertyName("launchTarget")] string LaunchTarget,
     [property: JsonPropertyName("launchArguments")] string LaunchArguments,
     [property: JsonPropertyName("backendUrl")] string? BackendUrl = null);
+
+public sealed record ReleaseManifest(
+    [property: JsonPropertyName("schema")] int Schema,
+    [property: JsonPropertyName("release")] string Release,
+    [property: JsonPropertyName("launcher")] ManifestFile? Launcher,
+    [property: JsonPropertyName("files")] List<ManifestFile> Files);
+
+public sealed record ManifestFile(
+    [property: JsonPropertyName("path")] string Path,
+    [property: JsonPropertyName("url")] string Url,
+    [property: JsonPropertyName("size")] long Size,
+    [property: JsonPropertyName("sha256")] string Sha256,
+    [property: JsonPropertyName("version")] string Version = "");
