@@ -15,7 +15,6 @@ sealed class UpdaterRun : IDisposable
 {
     public const string Release = "2026.12.1";
     public readonly string Folder = Directory.CreateTempSubdirectory("updater-test-").FullName;
-    public readonly string Feed;
     readonly HttpListener listener = new();
     readonly Dictionary<string, byte[]> served = [];
     Process? process;
@@ -28,12 +27,12 @@ sealed class UpdaterRun : IDisposable
         File.SetUnixFileMode(Path.Combine(Folder, "target.sh"), (UnixFileMode)0b111_101_101);
         var port = new TcpListener(IPAddress.Loopback, 0);
         port.Start();
-        Feed = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
+        var feed = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
         port.Stop();
-        listener.Prefixes.Add(Feed);
+        listener.Prefixes.Add(feed);
         listener.Start();
         _ = ServeAsync();
-        Settings(Feed + "manifest.json");
+        Settings(feed + "manifest.json");
     }
 
     public void Settings(string manifestUrl)
